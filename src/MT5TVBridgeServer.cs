@@ -292,13 +292,13 @@ namespace NinjaTrader.NinjaScript.AddOns
                 h["Access-Control-Allow-Private-Network"] = "true";
         }
 
-        private static bool IsLoopbackOrigin(string origin)
+        internal static bool IsLoopbackOrigin(string origin)
         {
             try { var u = new Uri(origin); return (u.Scheme == "http" || u.Scheme == "https") && (u.Host == "localhost" || u.Host == "127.0.0.1" || u.Host == "::1" || u.Host == "[::1]"); }
             catch { return false; }
         }
 
-        private static void WriteJson(BridgeContext ctx, string json)
+        internal static void WriteJson(BridgeContext ctx, string json)
         {
             var bytes = Encoding.UTF8.GetBytes(json);
             ctx.Response.ContentType = "application/json";

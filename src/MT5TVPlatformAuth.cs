@@ -1,6 +1,5 @@
 #region Using declarations
 using System;
-using System.Text;
 #endregion
 
 namespace NinjaTrader.NinjaScript.AddOns
@@ -16,7 +15,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             string origin = request.Headers["Origin"];
             if (origin == null)
                 return true;
-            if (Array.IndexOf(allowedOrigins, origin) >= 0 || IsLoopbackOrigin(origin))
+            if (Array.IndexOf(allowedOrigins, origin) >= 0 || MT5TVBridgeServer.IsLoopbackOrigin(origin))
                 return true;
             MT5TVLog.Write($"refused origin \"{origin}\" for {path}");
             return false;
@@ -25,20 +24,9 @@ namespace NinjaTrader.NinjaScript.AddOns
         /// 403 with a JSON reason; the caller has already set the CORS headers.
         internal static void Reject(BridgeContext ctx)
         {
-            var bytes = Encoding.UTF8.GetBytes("{\"s\":\"error\",\"reason\":\"forbidden-origin\"}");
             ctx.Response.StatusCode = 403;
-            ctx.Response.ContentType = "application/json";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.OutputStream.Close();
+            MT5TVBridgeServer.WriteJson(ctx, "{\"s\":\"error\",\"reason\":\"forbidden-origin\"}");
             ctx.Response.Close();
-        }
-
-        // Same rule as MT5TVBridgeServer.IsLoopbackOrigin: http(s) on localhost, 127.0.0.1 or [::1], any port.
-        private static bool IsLoopbackOrigin(string origin)
-        {
-            try { var u = new Uri(origin); return (u.Scheme == "http" || u.Scheme == "https") && (u.Host == "localhost" || u.Host == "127.0.0.1" || u.Host == "::1" || u.Host == "[::1]"); }
-            catch { return false; }
         }
     }
 }

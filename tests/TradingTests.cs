@@ -144,8 +144,8 @@ namespace MT5TVNinja.Tests
             JToken market = place("\"side\":\"sell\",\"qty\":1.6");
             Assert.Equal("market/2/filled/5000", market["type"] + "/" + market["qty"] + "/" + market["status"] + "/" + market["avgFillPrice"]);
             // A bare symbol trades its front month.
-            Trade(MT5TVBridge("ES"), 5000);
-            Assert.Equal(MT5TVBridge("ES").FullName, (string)Post("order/place", a.Name, "\"symbol\":\"ES\",\"side\":\"buy\",\"qty\":1")["order"]["contract"]);
+            Trade(Front("ES"), 5000);
+            Assert.Equal(Front("ES").FullName, (string)Post("order/place", a.Name, "\"symbol\":\"ES\",\"side\":\"buy\",\"qty\":1")["order"]["contract"]);
 
             Action<HttpStatusCode, string, HttpResponseMessage> refused = (status, reason, r) =>
             {
@@ -169,7 +169,7 @@ namespace MT5TVNinja.Tests
             refused(HttpStatusCode.BadRequest, "missing account (accountId)", Send(HttpMethod.Get, "/api/v1/trading/orders"));
         }
 
-        private static Instrument MT5TVBridge(string root) { return NinjaTrader.NinjaScript.AddOns.MT5TVBridgeServer.ResolveInstrument(root); }
+        private static Instrument Front(string root) { return NinjaTrader.NinjaScript.AddOns.MT5TVBridgeServer.ResolveInstrument(root); }
 
         [Fact]
         public void TickBracketsCountFromAPendingEntrysPriceOrAMarketEntrysFillAverage()
