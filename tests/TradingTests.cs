@@ -141,7 +141,9 @@ namespace MT5TVNinja.Tests
             Assert.Equal("stop/4980/DAY", stop["type"] + "/" + stop["stopPrice"] + "/" + stop["duration"]);
             JToken stopLimit = place("\"side\":\"buy\",\"qty\":1,\"type\":\"stopLimit\",\"stopPrice\":5010,\"price\":5011");
             Assert.Equal("stopLimit/5010/5011", stopLimit["type"] + "/" + stopLimit["stopPrice"] + "/" + stopLimit["price"]);
-            JToken market = place("\"side\":\"sell\",\"qty\":1.6");
+            // A body of a megabyte is read whole: the account comes last.
+            JToken market = Json(Send(HttpMethod.Post, "/api/v1/trading/order/place", "{\"note\":\"" + new string('x', 1 << 20) + "\"," + On(es)
+                + ",\"side\":\"sell\",\"qty\":1.6,\"accountId\":\"Place\"}"))["order"];
             Assert.Equal("market/2/filled/5000", market["type"] + "/" + market["qty"] + "/" + market["status"] + "/" + market["avgFillPrice"]);
             // A bare symbol trades its front month.
             Trade(Front("ES"), 5000);

@@ -7,7 +7,7 @@ namespace NinjaTrader.Core
 {
     public static class Globals
     {
-        public static string UserDataDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\NinjaTrader 8\";
+        public static readonly string UserDataDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\NinjaTrader 8\";
         public static readonly DateTime MaxDate = new DateTime(2099, 12, 1);
         public static readonly GeneralOptions GeneralOptions = new GeneralOptions();
     }
