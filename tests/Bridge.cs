@@ -74,7 +74,7 @@ namespace MT5TVNinja.Tests
         /// Epoch milliseconds of a wall-clock time, the way the market-data routes count.
         internal static long WallMs(DateTime t) { return (long)(DateTime.SpecifyKind(t, DateTimeKind.Utc) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
 
-        /// A dated contract `months` ahead of the front one, so that each test keeps its own prices and ticks.
+        /// A dated contract `quarters` after the front one, so that each test keeps its own prices and ticks.
         internal static Instrument Contract(string root, int quarters)
         {
             DateTime front = MT5TVBridgeServer.ResolveInstrument(root).Expiry;
