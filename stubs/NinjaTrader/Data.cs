@@ -209,7 +209,7 @@ namespace NinjaTrader.Data
         {
             var t = new Tick { Time = DateTime.Now, Last = last, Bid = bid, Ask = ask, Volume = volume };
             lock (instrument.Ticks) instrument.Ticks.Add(t);
-            MarketData own = instrument.MarketData;
+            _ = instrument.MarketData;   // the instrument's own feed exists before the trade, so its Last is set
             MarketData[] feeds;
             lock (instrument.Feeds) feeds = instrument.Feeds.ToArray();
             foreach (MarketData md in feeds) md.OnTrade(t);
