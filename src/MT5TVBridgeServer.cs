@@ -610,6 +610,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     else sign = px > prevPrice ? 1 : (px < prevPrice ? -1 : prevSign);
                     prevPrice = px;
                     prevSign = sign;
+                    if (tt <= tickFrom) continue;   // stamped on the oldest bar's open: it closed the bar before
 
                     DeltaRow row = rows[bi];
                     // A sign of 0 (no earlier price or quote) is counted as sell volume, but adds

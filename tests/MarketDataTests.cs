@@ -181,6 +181,8 @@ namespace MT5TVNinja.Tests
             // The quote rule first, the tick rule between or without quotes; the trade on 11:01:00 closes the first bar.
             Assert.Equal("[{\"time\":" + WallMs(Day.AddHours(11)) + ",\"delta\":3,\"deltaHigh\":8,\"deltaLow\":0,\"buyVolume\":12,\"sellVolume\":9,\"volume\":21,\"ticks\":6},"
                 + "{\"time\":" + WallMs(Day.AddHours(11).AddMinutes(1)) + ",\"delta\":-7,\"deltaHigh\":0,\"deltaLow\":-7,\"buyVolume\":0,\"sellVolume\":7,\"volume\":7,\"ticks\":1}]", Compact(d["bars"]));
+            // The trade on 11:01:00 closes the bar before the oldest one asked for, so it counts in no bar.
+            Assert.Equal(Compact(d["bars"][1]), Compact(Get("delta?symbol=" + nq.FullName + "&tf=1&bars=1")["bars"][0]));
             Assert.Equal("intraday-only", (string)Get("delta?symbol=" + nq.FullName + "&tf=D")["reason"]);
             Assert.Equal("no-bars", (string)Get("delta?symbol=" + Contract("NQ", 5).FullName + "&tf=1")["reason"]);
         }
