@@ -54,9 +54,10 @@ namespace MT5TVNinja.Tests
                 Directory.Delete(folder, true);
             }
             // A second Start while running does nothing: the server keeps answering and logs no second start.
-            int starts = CountIn(Log(), "bridge server started");
+            Func<int> starts = () => CountIn(Log(), "bridge server started") + CountIn(Log(), "bridge Start FAIL");
+            int before = starts();
             MT5TVBridgeServer.Start();
-            Assert.Equal(starts, CountIn(Log(), "bridge server started"));
+            Assert.Equal(before, starts());
             Assert.Contains("bridge server started on 127.0.0.1:12544 (own HTTP/WebSocket server)", Log());
             Assert.Equal(1, (int)Get("version")["protocol"]);
         }
@@ -192,9 +193,10 @@ namespace MT5TVNinja.Tests
         {
             Instrument nq = TradesContract();
             DateTime t = Day.AddHours(11);
-            JObject p = Get("prints?symbol=" + nq.FullName + "&from=" + WallMs(t.AddSeconds(20)) + "&to=" + WallMs(t.AddMinutes(1)));
-            Assert.Equal("[[" + WallMs(t.AddSeconds(20)) + ",100,3,1,99.75,100],[" + WallMs(t.AddSeconds(30)) + ",100,4,-1,100,100.25],[" + WallMs(t.AddSeconds(40))
-                + ",100.25,1,1,100,100.5],[" + WallMs(t.AddSeconds(50)) + ",100.25,6,1,0,0],[" + WallMs(t.AddMinutes(1)) + ",100,5,-1,100,100.25]]", Compact(p["prints"]));
+            JObject p = Get("prints?symbol=" + nq.FullName + "&from=" + WallMs(t.AddSeconds(10)) + "&to=" + WallMs(t.AddMinutes(1)));
+            Assert.Equal("[[" + WallMs(t.AddSeconds(10)) + ",100.25,2,1,100,100.25],[" + WallMs(t.AddSeconds(20)) + ",100,3,1,99.75,100],[" + WallMs(t.AddSeconds(30))
+                + ",100,4,-1,100,100.25],[" + WallMs(t.AddSeconds(40)) + ",100.25,1,1,100,100.5],[" + WallMs(t.AddSeconds(50)) + ",100.25,6,1,0,0],["
+                + WallMs(t.AddMinutes(1)) + ",100,5,-1,100,100.25]]", Compact(p["prints"]));
             Assert.Equal("error", (string)Get("prints?symbol=XYZ")["s"]);
         }
 
@@ -321,6 +323,9 @@ namespace MT5TVNinja.Tests
                 Trade(mcl, 75.01, 5);
                 Assert.Equal(75.01, (double)second.Next("tick")["close"]);
                 Assert.Equal(1, CountIn(Log().Substring(mark), subscribed));
+                // Any order or position event pushes "trading" to every client.
+                Post("order/place", "Sim101", "\"contract\":\"" + mcl.FullName + "\",\"side\":\"buy\",\"qty\":1,\"type\":\"limit\",\"price\":70");
+                Assert.NotNull(second.Next("trading"));
 
                 Connection feed = ConnectionNamed("Simulated Data Feed");
                 feed.Disconnect();
@@ -328,9 +333,6 @@ namespace MT5TVNinja.Tests
                 Assert.True(Wait(() => CountIn(Log().Substring(mark), subscribed) == 2));
                 Assert.Contains("MarketData rebuilt for", Log().Substring(mark));
                 Assert.NotNull(first.SubscribeLive(mcl, 75.02));
-                // Any order or position event pushes "trading" to every client.
-                Post("order/place", "Sim101", "\"contract\":\"" + mcl.FullName + "\",\"side\":\"buy\",\"qty\":1,\"type\":\"limit\",\"price\":70");
-                Assert.NotNull(second.Next("trading"));
             }
         }
     }
