@@ -185,10 +185,13 @@ namespace MT5TVNinja.Tests
             JToken sell = Post("order/place", a.Name, On(mnq) + ",\"side\":\"sell\",\"qty\":1,\"type\":\"stop\",\"stopPrice\":100" + ticks)["order"];
             Assert.Equal("102/96", sell["stopLoss"] + "/" + sell["takeProfit"]);
             Post("account/flatten", a.Name);
-            JToken market = Post("order/place", a.Name, On(mnq) + ",\"side\":\"buy\",\"qty\":1" + ticks)["order"];
+            // A short of 2 averaging 101.5: the ticks count from that average, not from the last price.
+            Post("order/place", a.Name, On(mnq) + ",\"side\":\"sell\",\"qty\":1");
+            Trade(mnq, 102);
+            JToken market = Post("order/place", a.Name, On(mnq) + ",\"side\":\"sell\",\"qty\":1" + ticks)["order"];
             Assert.Null(market["stopLoss"]);
             Assert.True(Wait(() => PositionOf(a, mnq)?["takeProfit"] != null));
-            Assert.Equal("99/105", PositionOf(a, mnq)["stopLoss"] + "/" + PositionOf(a, mnq)["takeProfit"]);
+            Assert.Equal("103.5/97.5", PositionOf(a, mnq)["stopLoss"] + "/" + PositionOf(a, mnq)["takeProfit"]);
         }
 
         [Fact]
@@ -245,6 +248,7 @@ namespace MT5TVNinja.Tests
             Func<string, JToken[]> set = levels => { Post("position/brackets", a.Name, "\"id\":\"M2K\"" + levels); return Exits(a); };
             JToken[] pair = set(",\"stopLoss\":1990,\"takeProfit\":2020");
             Assert.Equal("sell/2/1990/2020", pair[0]["side"] + "/" + pair[0]["qty"] + "/" + pair[0]["stopPrice"] + "/" + pair[1]["price"]);
+            Assert.NotNull((string)pair[0]["oco"]);
             Assert.Equal((string)pair[0]["oco"], (string)pair[1]["oco"]);
             JToken[] moved = set(",\"stopLoss\":1991,\"takeProfit\":2021");
             Assert.Equal(pair.Select(o => (string)o["id"]), moved.Select(o => (string)o["id"]));
@@ -302,6 +306,7 @@ namespace MT5TVNinja.Tests
             Post("order/place", b.Name, On(cl) + ",\"side\":\"sell\",\"qty\":1");
             Assert.Equal("{\"s\":\"ok\",\"scope\":\"account\",\"cancelled\":1,\"closed\":1}", Post("account/flatten", a.Name).ToString(Newtonsoft.Json.Formatting.None));
             Assert.Null(PositionOf(a, cl));
+            Assert.DoesNotContain(Orders(a), o => (string)o["status"] == "working");
             Assert.NotNull(PositionOf(b, cl));
             CopyTrading.Copying = true;
             try { Assert.Equal("all", (string)Post("account/flatten", a.Name)["scope"]); }
