@@ -4,6 +4,8 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.NinjaScript.AddOns;
@@ -18,6 +20,9 @@ namespace NinjaHost
             if (args.Length > 0) Console.WriteLine("loaded " + TickStore.Load(args[0]) + " ticks from " + args[0]);
             TradovateApi api = TradovateApi.Start(Platform.Tradovate);
             CopyTrading.Install();
+            // The bridge only logs a failed Start; say it here too rather than take lines for another program's port.
+            try { var probe = new TcpListener(IPAddress.Loopback, MT5TVBridgeServer.Port); probe.Start(); probe.Stop(); }
+            catch (SocketException) { Console.WriteLine("port " + MT5TVBridgeServer.Port + " is taken: the bridge can't start"); api.Stop(); return 1; }
             MT5TVBridgeServer.Start();
             Console.WriteLine("bridge started on 127.0.0.1:" + MT5TVBridgeServer.Port + "; type trades (<instrument>;<last>;<bid>;<ask>;<volume>), commands, or quit");
             string line;
@@ -54,7 +59,10 @@ namespace NinjaHost
                 string[] f = words[1].Split(';');
                 Account account;
                 lock (Account.All) account = Account.All.FirstOrDefault(a => a.Name == f[0]);
-                Execution e = account.AddHistory(Instrument.GetInstrument(f[1], true), f[2] == "buy", int.Parse(f[3], CultureInfo.InvariantCulture),
+                Instrument contract = Instrument.GetInstrument(f[1], true);
+                if (account == null || contract == null) return "unknown account or instrument: " + words[1];
+                if (f[6] != "db" && !(account.Connection?.Adapter is TradovateAdapter)) return account.Name + " has no broker history";
+                Execution e = account.AddHistory(contract, f[2] == "buy", int.Parse(f[3], CultureInfo.InvariantCulture),
                     double.Parse(f[4], CultureInfo.InvariantCulture), DateTime.ParseExact(f[5], "yyyyMMdd HHmmss", CultureInfo.InvariantCulture), f[6] != "broker", f[6] != "db");
                 return "execution " + e.ExecutionId + " added (" + f[6] + ")";
             }
