@@ -208,13 +208,13 @@ namespace NinjaTrader.Data
         public static void Trade(Instrument instrument, double last, double bid, double ask, long volume)
         {
             var t = new Tick { Time = DateTime.Now, Last = last, Bid = bid, Ask = ask, Volume = volume };
-            lock (instrument.Ticks) instrument.Ticks.Add(t);
+            BarsRequest[] live;
+            // Taken with the store's lock, as Request is: a request has this trade in its bars or gets it live, never both.
+            lock (instrument.Ticks) { instrument.Ticks.Add(t); lock (instrument.LiveRequests) live = instrument.LiveRequests.ToArray(); }
             _ = instrument.MarketData;   // the instrument's own feed exists before the trade, so its Last is set
             MarketData[] feeds;
             lock (instrument.Feeds) feeds = instrument.Feeds.ToArray();
             foreach (MarketData md in feeds) md.OnTrade(t);
-            BarsRequest[] live;
-            lock (instrument.LiveRequests) live = instrument.LiveRequests.ToArray();
             foreach (BarsRequest r in live) r.OnTrade(t);
             Account.OnTrade(instrument, last);
         }
