@@ -11,6 +11,10 @@ namespace NinjaTrader.NinjaScript.AddOns
         // Hook the AppDomain's assembly resolver so Microsoft.Web.WebView2 is found even when it lives outside the AddOns folder.
         private static readonly bool webView2ResolverInstalled = InstallWebView2Resolver();
 
+        // Nothing reads the field, so the type must not be beforefieldinit: the explicit static
+        // constructor makes the initializer above run before the first instance is created.
+        static MT5TVAddOn() { }
+
         private static bool InstallWebView2Resolver()
         {
             try
