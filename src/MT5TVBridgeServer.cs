@@ -494,6 +494,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (bars <= 0) bars = 500;
             if (bars > 20000) bars = 20000;
 
+            // Disposed once the response is built, as the bars are read until then.
+            BarsRequest request = null;
             try
             {
                 Instrument instrument = ResolveInstrument(sym);
@@ -507,7 +509,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 string reqErr = null;
                 using (var done = new ManualResetEventSlim(false))
                 {
-                    new BarsRequest(instrument, bars) { BarsPeriod = bp }.Request((r, err, msg) =>
+                    (request = new BarsRequest(instrument, bars) { BarsPeriod = bp }).Request((r, err, msg) =>
                     {
                         try { if (err == ErrorCode.NoError && r != null) b = r.Bars; else reqErr = msg; }
                         finally { done.Set(); }
@@ -547,6 +549,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 MT5TVLog.Write("BuildHistory: " + ex.Message);
                 return HistErr(sym, tf, "error");
             }
+            finally { request?.Dispose(); }
         }
 
         /// A buy-vs-sell delta series for minute bars, one entry per requested bar — a bar with no trades is still emitted,
@@ -559,6 +562,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (bars <= 0) bars = 300;
             // Request size is clamped to 1..3000 bars; a non-positive value falls back to 300.
             if (bars > 3000) bars = 3000;   // ticks-between-bars is the real cost driver, not bar count alone, but cap it anyway
+            BarsRequest barsRequest = null, ticksRequest = null;
             try
             {
                 Instrument instrument = ResolveInstrument(sym);
@@ -569,13 +573,13 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (barsPeriod == null || barsPeriod.BarsPeriodType != BarsPeriodType.Minute) return DeltaErr(sym, tf, "intraday-only");
                 long barMs = barsPeriod.Value * 60000L;
 
-                Bars b = RequestBarsSync(instrument, barsPeriod, bars, 15000);
+                Bars b = RequestBarsSync(instrument, barsPeriod, bars, 15000, out barsRequest);
                 if (b == null || b.Count == 0) return DeltaErr(sym, tf, "no-bars");
 
                 // start the tick request at the oldest bar's OPEN
                 DateTime tickFrom = b.GetTime(0).AddMinutes(-barsPeriod.Value);
                 DateTime tickTo = DateTime.Now;
-                Bars t = RequestTicksSync(instrument, tickFrom, tickTo, 60000);
+                Bars t = RequestTicksSync(instrument, tickFrom, tickTo, 60000, out ticksRequest);
                 // A null tick set means the 60 s wait ran out, or the request failed, which
                 // RequestTicksSync reports the same way.
                 if (t == null) return DeltaErr(sym, tf, "timeout");
@@ -642,6 +646,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 MT5TVLog.Write("BuildDelta: " + ex.Message);
                 return DeltaErr(sym, tf, "error");
             }
+            finally { barsRequest?.Dispose(); ticksRequest?.Dispose(); }
         }
 
         /// One trade as [time, price, size, sign, bid, ask]; trades without size are skipped.
@@ -669,6 +674,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Range is capped at 6 h by moving `from` forward.
             if (to - from > 6 * 60 * 60 * 1000L) from = to - 6 * 60 * 60 * 1000L;
 
+            BarsRequest request = null;
             try
             {
                 Instrument instrument = ResolveInstrument(sym);
@@ -678,7 +684,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // numbers.
                 DateTime ft = new DateTime(1970, 1, 1).AddMilliseconds(from);
                 DateTime tt = new DateTime(1970, 1, 1).AddMilliseconds(to);
-                Bars tr = RequestTicksSync(instrument, ft, tt, 60000);
+                Bars tr = RequestTicksSync(instrument, ft, tt, 60000, out request);
                 if (tr == null) return "{\"s\":\"error\",\"error\":\"tick request timed out\",\"prints\":[]}";
                 var sb = new StringBuilder(tr.Count * 32 + 64);
                 sb.Append("{\"s\":\"ok\",\"symbol\":\"").Append(Esc(sym)).Append("\",\"prints\":[");
@@ -710,6 +716,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 MT5TVLog.Write("BuildPrints: " + ex.Message);
                 return "{\"s\":\"error\",\"error\":\"error fetching trades\",\"prints\":[]}";
             }
+            finally { request?.Dispose(); }
         }
 
         /// Volume at price: ticks bucketed by time (`step` ms, default 5 minutes, at least 1 minute) and by tick-rounded price,
@@ -727,13 +734,14 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (from >= to) from = to - 3600000;
             // Range is capped at 26 h by moving `from` forward, keeping `to`.
             if (to - from > 26 * 60 * 60 * 1000L) from = to - 26 * 60 * 60 * 1000L;
+            BarsRequest request = null;
             try
             {
                 Instrument instrument = ResolveInstrument(sym);
                 if (instrument == null) return "{\"s\":\"error\",\"error\":\"unknown symbol\",\"buckets\":[]}";
                 DateTime ft = new DateTime(1970, 1, 1).AddMilliseconds(from);
                 DateTime tt = new DateTime(1970, 1, 1).AddMilliseconds(to);
-                Bars tr = RequestTicksSync(instrument, ft, tt, 120000);
+                Bars tr = RequestTicksSync(instrument, ft, tt, 120000, out request);
                 if (tr == null) return "{\"s\":\"error\",\"error\":\"tick request timed out\",\"buckets\":[]}";
                 var secondSums = new SortedDictionary<long, SortedDictionary<double, double[]>>();
                 double prevP = 0; int prevS = 0;
@@ -791,6 +799,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 MT5TVLog.Write("BuildVap: " + ex.Message);
                 return "{\"s\":\"error\",\"error\":\"error fetching volume at price\",\"buckets\":[]}";
             }
+            finally { request?.Dispose(); }
         }
 
         private static long ParseLong(string value, long fallback)
@@ -803,12 +812,13 @@ namespace NinjaTrader.NinjaScript.AddOns
             return "{\"s\":\"ok\",\"symbol\":\"" + Esc(sym) + "\",\"tf\":\"" + Esc(tf) + "\",\"bars\":[],\"reason\":\"" + Esc(reason) + "\"}";
         }
 
-        private static Bars RequestBarsSync(Instrument instrument, BarsPeriod bp, int barsBack, int timeoutMs)
+        // The caller disposes the request once it has read the bars.
+        private static Bars RequestBarsSync(Instrument instrument, BarsPeriod bp, int barsBack, int timeoutMs, out BarsRequest request)
         {
             Bars result = null;
             using (var done = new ManualResetEventSlim(false))
             {
-                new BarsRequest(instrument, barsBack) { BarsPeriod = bp }.Request((r, err, msg) =>
+                (request = new BarsRequest(instrument, barsBack) { BarsPeriod = bp }).Request((r, err, msg) =>
                 {
                     try { if (err == ErrorCode.NoError && r != null) result = r.Bars; else MT5TVLog.Write("RequestBarsSync: " + msg); }
                     finally { done.Set(); }
@@ -818,12 +828,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             return result;
         }
 
-        private static Bars RequestTicksSync(Instrument instrument, DateTime from, DateTime to, int timeoutMs)
+        private static Bars RequestTicksSync(Instrument instrument, DateTime from, DateTime to, int timeoutMs, out BarsRequest request)
         {
             Bars result = null;
             using (var done = new ManualResetEventSlim(false))
             {
-                new BarsRequest(instrument, from, to) { BarsPeriod = new BarsPeriod { BarsPeriodType = BarsPeriodType.Tick, Value = 1 } }.Request((r, err, msg) =>
+                (request = new BarsRequest(instrument, from, to) { BarsPeriod = new BarsPeriod { BarsPeriodType = BarsPeriodType.Tick, Value = 1 } }).Request((r, err, msg) =>
                 {
                     try { if (err == ErrorCode.NoError && r != null) result = r.Bars; else MT5TVLog.Write("RequestTicksSync: " + msg); }
                     finally { done.Set(); }
