@@ -419,8 +419,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 		/// </summary>
 		internal static void Unhook()
 		{
-			// Holds gate for the whole detach and also clears brackets and tags, so pending SL/TP
-			// that were never sent are dropped with it.
+			// Holds gate for the whole detach and also clears brackets, tags and break-even watches,
+			// so pending SL/TP that were never sent are dropped with it, and no stop is moved after.
+			BreakEvenWatch[] armed;
 			lock (MT5TVTrading.gate)
 			{
 				foreach (Account acc in MT5TVTrading.hooked)
@@ -437,7 +438,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 				MT5TVTrading.hooked.Clear();
 				MT5TVTrading.brackets.Clear();
 				MT5TVTrading.tags.Clear();
+				armed = MT5TVTrading.breakEvens.Values.ToArray();
+				foreach (BreakEvenWatch w in armed) w.Done = true;
+				MT5TVTrading.breakEvens.Clear();
 			}
+			// Their feeds are detached after gate is released, as ArmBreakEven does.
+			foreach (BreakEvenWatch w in armed) Unsubscribe(w);
 		}
 
 		// ------------------------------------------------------------------ accounts
