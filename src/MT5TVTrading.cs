@@ -116,8 +116,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 		/// </summary>
 		private static readonly Dictionary<string, string> loggedRisk = new Dictionary<string, string>();
 		/// <summary>
-		/// Broker executions per account name together with the UTC time they were fetched;
-		/// WithBrokerExecutions reuses them for 60 seconds.
+		/// Broker executions per account name and asked days together with the UTC time they were
+		/// fetched; WithBrokerExecutions reuses them for 60 seconds.
 		/// </summary>
 		private static readonly Dictionary<string, KeyValuePair<DateTime, List<Execution>>> remoteCache = new Dictionary<string, KeyValuePair<DateTime, List<Execution>>>();
 		/// <summary>
@@ -1073,7 +1073,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		// Executions the broker has that NinjaTrader's own database does not (another machine
 		// trading the same account, fills during an outage). Requests walk back in windows of
 		// 30 days (halved when the broker refuses a too long range) over the asked interval,
-		// cached per account for a minute; only rows of the same account, inside the range
+		// cached per account and days for a minute; only rows of the same account, inside the range
 		// and not matching a local execution are merged in, and a request that fails never
 		// costs the local list.
 		private static Execution[] WithBrokerExecutions(Account acc, Execution[] local, long fromMs, long toMs)
@@ -1094,12 +1094,14 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// Executions of the last two minutes may not be in the local list yet.
 				DateTime broker = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddMinutes(-2), tz);
 				List<Execution> remote = null;
+				// The walk below covers whole days, so the first and last asked day name its rows.
+				string cacheKey = acc.Name + "|" + start.ToString("yyyyMMdd") + "|" + end.ToString("yyyyMMdd");
 				lock (remoteCache)
 				{
 					KeyValuePair<DateTime, List<Execution>> hit;
-					// A cached result younger than 60 seconds is reused for any range, without a
-					// new query.
-					if (remoteCache.TryGetValue(acc.Name, out hit) && (DateTime.UtcNow - hit.Key).TotalSeconds < 60) remote = hit.Value;
+					// A cached result younger than 60 seconds is reused for the same days, without
+					// a new query.
+					if (remoteCache.TryGetValue(cacheKey, out hit) && (DateTime.UtcNow - hit.Key).TotalSeconds < 60) remote = hit.Value;
 				}
 				if (remote == null)
 				{
@@ -1156,7 +1158,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					}
 					// The rows are cached even when empty, so the next minute of requests does not
 					// query the broker again.
-					lock (remoteCache) remoteCache[acc.Name] = new KeyValuePair<DateTime, List<Execution>>(DateTime.UtcNow, remote);
+					lock (remoteCache) remoteCache[cacheKey] = new KeyValuePair<DateTime, List<Execution>>(DateTime.UtcNow, remote);
 					MT5TVLog.Write("trading: " + acc.Name + ": " + remote.Count + " executions at the broker (" + since.ToString("yyyy-MM-dd") + " .. " + end.ToString("yyyy-MM-dd") + ", " + width + " days per request)");
 				}
 				// Match key of a fill: local time to the second, price rounded to four decimals,
