@@ -122,7 +122,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
-        /// Hooks <see cref="NinjaTrader.Cbi.Connection.ConnectionStatusUpdate"/> once — fires on every broker/data connection's
+        /// Hooks <see cref="Connection.ConnectionStatusUpdate"/> once — fires on every broker/data connection's
         /// transitions. The handler logs, rebuilds market data on a fresh connect and nudges the trading push.
         private static void HookConnectionStatus()
         {
@@ -153,7 +153,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             connectionHooked = false;
         }
 
-        private static void OnConnectionStatusUpdate(object sender, NinjaTrader.Cbi.ConnectionStatusEventArgs e)
+        private static void OnConnectionStatusUpdate(object sender, ConnectionStatusEventArgs e)
         {
             try
             {

@@ -38,7 +38,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 return a;
 
                         // Probe NinjaTrader folders where the nuget assembly may have been placed.
-                        var ninjaDir = System.IO.Path.GetDirectoryName(typeof(NinjaTrader.Core.Globals).Assembly.Location);
+                        var ninjaDir = Path.GetDirectoryName(typeof(NinjaTrader.Core.Globals).Assembly.Location);
                         var probes = new[]
                         {
                             ninjaDir,
@@ -49,8 +49,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                             // A null directory becomes an empty string, so Combine yields a bare
                             // file name and Exists checks the current directory instead of
                             // throwing.
-                            var file = System.IO.Path.Combine(dir ?? "", name.Name + ".dll");
-                            if (System.IO.File.Exists(file))
+                            var file = Path.Combine(dir ?? "", name.Name + ".dll");
+                            if (File.Exists(file))
                                 return System.Reflection.Assembly.LoadFrom(file);
                         }
                     }

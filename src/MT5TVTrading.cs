@@ -297,7 +297,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					// The whole body is read as UTF-8 and later searched with the simple JStr and
 					// JNum readers rather than parsed as a JSON tree.
 					string body;
-					using (System.IO.StreamReader reader = new System.IO.StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+					using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
 						body = reader.ReadToEnd();
 					// Every POST needs accountId. The account is resolved and hooked before the
 					// route is matched, so an unknown route without a valid account answers 400,
@@ -407,7 +407,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			// The HashSet add inside gate decides who subscribes; a second caller for the same
 			// account returns before the handlers could be added twice.
-			lock (MT5TVTrading.gate) { if (!MT5TVTrading.hooked.Add(acc)) return; }
+			lock (gate) { if (!hooked.Add(acc)) return; }
 			acc.OrderUpdate += OnOrderUpdate;
 			acc.PositionUpdate += OnPositionUpdate;
 			MT5TVLog.Write("trading: watching the orders of account " + acc.Name);
@@ -422,9 +422,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 			// Holds gate for the whole detach and also clears brackets, tags and break-even watches,
 			// so pending SL/TP that were never sent are dropped with it, and no stop is moved after.
 			BreakEvenWatch[] armed;
-			lock (MT5TVTrading.gate)
+			lock (gate)
 			{
-				foreach (Account acc in MT5TVTrading.hooked)
+				foreach (Account acc in hooked)
 				{
 					// A failure detaching one account is swallowed, so the remaining accounts are
 					// still detached.
@@ -435,12 +435,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 					}
 					catch { }
 				}
-				MT5TVTrading.hooked.Clear();
-				MT5TVTrading.brackets.Clear();
-				MT5TVTrading.tags.Clear();
-				armed = MT5TVTrading.breakEvens.Values.ToArray();
+				hooked.Clear();
+				brackets.Clear();
+				tags.Clear();
+				armed = breakEvens.Values.ToArray();
 				foreach (BreakEvenWatch w in armed) w.Done = true;
-				MT5TVTrading.breakEvens.Clear();
+				breakEvens.Clear();
 			}
 			// Their feeds are detached after gate is released, as ArmBreakEven does.
 			foreach (BreakEvenWatch w in armed) Unsubscribe(w);
@@ -618,8 +618,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			// The session and the broker id map are read from adapter members by reflection,
 			// public or not; a missing member yields null and the fetch stops with a log line.
-			object session = adapter.GetType().GetProperty("AuthenticatedUser", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(adapter, null);
-			var map = adapter.GetType().GetField("idAccountMap", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(adapter) as System.Collections.IDictionary;
+			object session = adapter.GetType().GetProperty("AuthenticatedUser", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(adapter, null);
+			var map = adapter.GetType().GetField("idAccountMap", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(adapter) as System.Collections.IDictionary;
 			if (session == null || map == null) { LogPeak(acc, state, "no session or account map in this NinjaTrader version"); return; }
 			string token = session.GetType().GetProperty("AccessToken")?.GetValue(session, null) as string;
 			object hosts = session.GetType().GetProperty("ApiHosts")?.GetValue(session, null);
@@ -671,7 +671,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 						{
 							// Peak, time, known flag and host are set together under the lock
 							// TradovateRiskOf reads them with.
-							lock (MT5TVTrading.tradovatePeaks)
+							lock (tradovatePeaks)
 							{
 								state.Peak = peak;
 								state.AtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -709,7 +709,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// The adapter's accountBalances field, a map keyed by Account, holds the trail
 				// settings; an adapter without it returns null, and SummaryJson then omits the
 				// liquidation fields.
-				var f = adapter.GetType().GetField("accountBalances", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+				var f = adapter.GetType().GetField("accountBalances", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 				if (f == null) return null;
 				var map = f.GetValue(adapter) as System.Collections.IDictionary;
 				if (map == null || !map.Contains(acc)) return null;
@@ -802,15 +802,15 @@ namespace NinjaTrader.NinjaScript.AddOns
 			// The id is computed before gate is taken, so after an order's id changes a new tag is
 			// created under the new id while the old one stays in the table.
 			string key = IdOf(o);
-			lock (MT5TVTrading.gate)
+			lock (gate)
 			{
 				OrderTag tag;
-				if (!MT5TVTrading.tags.TryGetValue(key, out tag))
+				if (!tags.TryGetValue(key, out tag))
 				{
 					// Updated starts at the order's own time, so a fresh tag never reports an
 					// update older than the order.
 					tag = new OrderTag { Id = key, Updated = o.Time };
-					MT5TVTrading.tags[key] = tag;
+					tags[key] = tag;
 				}
 				return tag;
 			}
@@ -979,7 +979,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				{
 					// Client times are UTC milliseconds and are converted to the time zone set in
 					// NinjaTrader, with the kind cleared, for the database query.
-					TimeZoneInfo tz = NinjaTrader.Core.Globals.GeneralOptions.TimeZoneInfo ?? TimeZoneInfo.Local;
+					TimeZoneInfo tz = Globals.GeneralOptions.TimeZoneInfo ?? TimeZoneInfo.Local;
 					DateTime from = DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddMilliseconds(fromValue), tz), DateTimeKind.Unspecified);
 					DateTime to = DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddMilliseconds(toValue), tz), DateTimeKind.Unspecified);
 					// Executions already in memory win; database rows are added only for new ids
@@ -1086,9 +1086,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 				object adapter = acc.Connection.Adapter;
 				// The adapter's public QueryPastExecutionsAsync is found by name; an adapter
 				// without it leaves the list unchanged.
-				System.Reflection.MethodInfo mi = adapter.GetType().GetMethod("QueryPastExecutionsAsync");
+				MethodInfo mi = adapter.GetType().GetMethod("QueryPastExecutionsAsync");
 				if (mi == null) return local;
-				TimeZoneInfo tz = NinjaTrader.Core.Globals.GeneralOptions.TimeZoneInfo ?? TimeZoneInfo.Local;
+				TimeZoneInfo tz = Globals.GeneralOptions.TimeZoneInfo ?? TimeZoneInfo.Local;
 				DateTime start = DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddMilliseconds(fromMs), tz), DateTimeKind.Unspecified);
 				DateTime end = DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddMilliseconds(toMs), tz), DateTimeKind.Unspecified);
 				// Executions of the last two minutes may not be in the local list yet.
@@ -1180,7 +1180,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				int skipped = 0;
 				// MemberwiseClone is called by reflection to make shallow copies, so the cached
 				// broker rows themselves are never handed out.
-				var clone = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				var clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance);
 				foreach (Execution e in remote.OrderBy(r => r.Time))
 				{
 					// Rows outside the asked range, newer than two minutes ago, or with no
@@ -1258,7 +1258,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// From the day before the earliest to two days after the latest uncached
 				// execution.
 				DateTime start = need.Min(e => e.Time).Date.AddDays(-1), end = need.Max(e => e.Time).Date.AddDays(2);
-				var clone = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+				var clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance);
 				var sent = new List<Execution>();
 				var original = new Dictionary<Execution, Execution>();
 				foreach (Execution e in need)
