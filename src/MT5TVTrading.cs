@@ -727,8 +727,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// liquidation fields out of SummaryJson.
 				var risk = new TradovateRisk
 				{
-					MaxNetLiq = Convert.ToDouble(get("MaxNetLiq") ?? (object)0.0),
-					Trailing = Convert.ToDouble(get("TrailingMaxDrawdown") ?? (object)0.0),
+					MaxNetLiq = Convert.ToDouble(get("MaxNetLiq") ?? 0.0),
+					Trailing = Convert.ToDouble(get("TrailingMaxDrawdown") ?? 0.0),
 					Enabled = (get("TrailingMaxDrawdownEnabled") as bool?) ?? false,
 					Mode = get("TrailingMaxDrawdownMode") as string
 				};
@@ -1335,7 +1335,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 							if (qe != null)
 							{
 								object req = Activator.CreateInstance(qe.GetParameters()[2].ParameterType);
-								Task te = qe.Invoke(adapter, new object[] { (object)start, (object)end, (object)req }) as Task;
+								Task te = qe.Invoke(adapter, new object[] { start, end, req }) as Task;
 								if (te != null && te.Wait(TimeSpan.FromSeconds(20)) && te.Status == TaskStatus.RanToCompletion)
 								{
 									var rows = te.GetType().GetProperty("Result").GetValue(te, null) as System.Collections.IEnumerable;
