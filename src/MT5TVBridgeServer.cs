@@ -1092,19 +1092,17 @@ namespace NinjaTrader.NinjaScript.AddOns
             var instrument = ResolveInstrument(symbol);
             if (instrument == null) { MT5TVLog.Write("AcquireMd: unresolved symbol " + symbol); return null; }
             var sub = new MdSub { Instrument = instrument, RefCount = 1 };
-            string sym = symbol;
-            var captured = sub;
             // One-shot deferred flush, armed by AddTrade when a push is throttled, so the held window still goes out.
-            sub.FlushTimer = new Timer(_ => FlushWindow(sym, captured), null, Timeout.Infinite, Timeout.Infinite);
+            sub.FlushTimer = new Timer(_ => FlushWindow(symbol, sub), null, Timeout.Infinite, Timeout.Infinite);
             // The 1-Tick series delivers the trades; the MarketData handler only keeps the provider clock offset current.
             sub.Ticks = new BarsRequest(instrument, 1) { BarsPeriod = new BarsPeriod { BarsPeriodType = BarsPeriodType.Tick, Value = 1 } };
             // The handler captures this entry, so ticks from a disposed entry only touch that
             // entry, not its replacement.
-            sub.TickHandler = (_, e) => OnTickBars(sym, captured, e);
+            sub.TickHandler = (_, e) => OnTickBars(symbol, sub, e);
             sub.Ticks.Update += sub.TickHandler;
-            sub.Handler = (_, e) => OnMarketData(sym, captured, e);
+            sub.Handler = (_, e) => OnMarketData(symbol, sub, e);
             try { instrument.MarketData.Update += sub.Handler; }
-            catch (Exception ex) { sub.Handler = null; MT5TVLog.Write("MarketData time " + sym + ": " + ex.Message); }
+            catch (Exception ex) { sub.Handler = null; MT5TVLog.Write("MarketData time " + symbol + ": " + ex.Message); }
             sub.Ticks.Request((r, err, msg) =>
             {
                 try
@@ -1114,12 +1112,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                         // Max with the current LastIndex is taken because live updates may already
                         // have advanced it before this callback runs. Moving it backwards would
                         // push those ticks twice.
-                        captured.LastIndex = Math.Max(captured.LastIndex, r.Bars.Count - 1);
+                        sub.LastIndex = Math.Max(sub.LastIndex, r.Bars.Count - 1);
                     }
                     else
-                        MT5TVLog.Write("tick stream " + sym + ": " + msg);
+                        MT5TVLog.Write("tick stream " + symbol + ": " + msg);
                 }
-                finally { captured.Ready = true; } // set regardless of outcome, so live ticks are never held back
+                finally { sub.Ready = true; } // set regardless of outcome, so live ticks are never held back
             });
             MT5TVLog.Write("MarketData subscribed (tick series): " + symbol + " -> " + instrument.FullName);
             return sub;
