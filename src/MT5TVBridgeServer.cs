@@ -743,7 +743,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 DateTime tt = new DateTime(1970, 1, 1).AddMilliseconds(to);
                 Bars tr = RequestTicksSync(instrument, ft, tt, 120000, out request);
                 if (tr == null) return "{\"s\":\"error\",\"error\":\"tick request timed out\",\"buckets\":[]}";
-                var secondSums = new SortedDictionary<long, SortedDictionary<double, double[]>>();
+                var buckets = new SortedDictionary<long, SortedDictionary<double, double[]>>();
                 double prevP = 0; int prevS = 0;
                 for (int i = 0; i < tr.Count; i++)
                 {
@@ -762,8 +762,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (tMs < from || tMs >= to || vol <= 0) continue;
                     // Floors the time to the start of its bucket. Example: 1,000,123,456 ms with a
                     // 300,000 ms step gives 999,900,000.
-                    long sec = tMs / step * step;
-                    if (!secondSums.TryGetValue(sec, out var levels)) levels = new SortedDictionary<double, double[]>();
+                    long bucket = tMs / step * step;
+                    if (!buckets.TryGetValue(bucket, out var levels)) levels = new SortedDictionary<double, double[]>();
                     // Prices are rounded to the instrument's tick, so small float differences in
                     // the same price share one level.
                     double exactPx = instrument.MasterInstrument.RoundToTickSize(px);
@@ -772,21 +772,21 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // count]. A sign of 0 lands on the sell side.
                     if (sign > 0) { s[1] += vol; s[3]++; } else { s[0] += vol; s[2]++; }
                     levels[exactPx] = s;
-                    secondSums[sec] = levels;
+                    buckets[bucket] = levels;
                 }
-                var sb = new StringBuilder(64 + secondSums.Count * 256);
+                var sb = new StringBuilder(64 + buckets.Count * 256);
                 sb.Append("{\"s\":\"ok\",\"symbol\":\"").Append(Esc(sym)).Append("\",\"step\":").Append(step).Append(",\"from\":").Append(from).Append(",\"to\":").Append(to).Append(",\"buckets\":[");
                 bool first = true;
-                foreach (var row in secondSums)
+                foreach (var row in buckets)
                 {
                     if (!first) sb.Append(',');
                     first = false;
                     sb.Append("{\"t\":").Append(row.Key).Append(",\"l\":[");
-                    bool firstLine = true;
+                    bool firstLevel = true;
                     foreach (var kv in row.Value)
                     {
-                        if (!firstLine) sb.Append(',');
-                        firstLine = false;
+                        if (!firstLevel) sb.Append(',');
+                        firstLevel = false;
                         sb.Append('[').Append(Num(kv.Key)).Append(',').Append(Num(kv.Value[0])).Append(',').Append(Num(kv.Value[1])).Append(',').Append(Num(kv.Value[2])).Append(',').Append(Num(kv.Value[3])).Append(']');
                     }
                     sb.Append("]}");

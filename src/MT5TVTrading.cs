@@ -1092,7 +1092,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				DateTime start = DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddMilliseconds(fromMs), tz), DateTimeKind.Unspecified);
 				DateTime end = DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddMilliseconds(toMs), tz), DateTimeKind.Unspecified);
 				// Executions of the last two minutes may not be in the local list yet.
-				DateTime broker = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddMinutes(-2), tz);
+				DateTime cutoff = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddMinutes(-2), tz);
 				List<Execution> remote = null;
 				// The walk below covers whole days, so the first and last asked day name its rows.
 				string cacheKey = acc.Name + "|" + start.ToString("yyyyMMdd") + "|" + end.ToString("yyyyMMdd");
@@ -1185,7 +1185,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				{
 					// Rows outside the asked range, newer than two minutes ago, or with no
 					// quantity are skipped.
-					if (e.Time < start || e.Time > end || e.Time > broker || e.Quantity <= 0) continue;
+					if (e.Time < start || e.Time > end || e.Time > cutoff || e.Quantity <= 0) continue;
 					string k = key(e);
 					int open;
 					stored.TryGetValue(k, out open);
@@ -1707,17 +1707,17 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 			// An id ending in -sl or -tp of an unsent bracket only changes the stored level: the
 			// stop leg takes stopPrice and the take-profit leg price.
-			Bracket wr = FindBracket(acc, id);
-			if (wr != null)
+			Bracket pending = FindBracket(acc, id);
+			if (pending != null)
 			{
 				lock (gate)
 				{
-					if (id.EndsWith("-sl") && !double.IsNaN(stop)) wr.StopLoss = stop;
-					if (id.EndsWith("-tp") && !double.IsNaN(limit)) wr.TakeProfit = limit;
+					if (id.EndsWith("-sl") && !double.IsNaN(stop)) pending.StopLoss = stop;
+					if (id.EndsWith("-tp") && !double.IsNaN(limit)) pending.TakeProfit = limit;
 				}
 				// Answers with the leg's JSON after the change, or null when that leg has no
 				// level.
-				return VirtualChildren(wr.Entry, wr).FirstOrDefault(j => j.Contains("\"id\":\"" + id + "\""));
+				return VirtualChildren(pending.Entry, pending).FirstOrDefault(j => j.Contains("\"id\":\"" + id + "\""));
 			}
 
 			Order order = FindOrder(acc, id);
@@ -1764,18 +1764,18 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		private static string Cancel(Account acc, string id)
 		{
-			Bracket wr = FindBracket(acc, id);
-			if (wr != null)
+			Bracket pending = FindBracket(acc, id);
+			if (pending != null)
 			{
 				// The JSON is built before the level is cleared, because VirtualChildren yields
 				// nothing for a NaN level.
-				string json = VirtualChildren(wr.Entry, wr).FirstOrDefault(j => j.Contains("\"id\":\"" + id + "\""));
+				string json = VirtualChildren(pending.Entry, pending).FirstOrDefault(j => j.Contains("\"id\":\"" + id + "\""));
 				lock (gate)
 				{
-					if (id.EndsWith("-sl")) wr.StopLoss = double.NaN;
-					if (id.EndsWith("-tp")) wr.TakeProfit = double.NaN;
+					if (id.EndsWith("-sl")) pending.StopLoss = double.NaN;
+					if (id.EndsWith("-tp")) pending.TakeProfit = double.NaN;
 					// The bracket is dropped once neither leg has a level left.
-					if (double.IsNaN(wr.StopLoss) && double.IsNaN(wr.TakeProfit)) brackets.Remove(wr.EntryId);
+					if (double.IsNaN(pending.StopLoss) && double.IsNaN(pending.TakeProfit)) brackets.Remove(pending.EntryId);
 				}
 				// Answered as cancelled.
 				return json == null ? null : json.Replace("\"status\":\"inactive\"", "\"status\":\"cancelled\"");
