@@ -307,7 +307,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             ctx.Response.OutputStream.Close();
         }
 
-        // ----------------------------------------------------------------- REST builders (DIRECT)
+        // ----------------------------------------------------------------- REST builders
 
         private static string BuildVersion()
         {
@@ -974,7 +974,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : def;
         }
 
-        // ----------------------------------------------------------------- WebSocket (DIRECT: push live trade windows)
+        // ----------------------------------------------------------------- WebSocket: push live trade windows
 
         private static async Task HandleWebSocket(BridgeContext ctx)
         {
