@@ -568,7 +568,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Instrument instrument = ResolveInstrument(sym);
                 if (instrument == null) return DeltaErr(sym, tf, "unknown-symbol");
                 BarsPeriod barsPeriod = ParseBarsPeriod(tf);
-                // Only minute bars are accepted here, because the bucketing above needs a fixed
+                // Only minute bars are accepted here, because the bucketing below needs a fixed
                 // bar length in minutes.
                 if (barsPeriod == null || barsPeriod.BarsPeriodType != BarsPeriodType.Minute) return DeltaErr(sym, tf, "intraday-only");
                 long barMs = barsPeriod.Value * 60000L;
@@ -584,7 +584,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // RequestTicksSync reports the same way.
                 if (t == null) return DeltaErr(sym, tf, "timeout");
 
-                // GetTime is the bar's close; the reported time is its open.
                 int nBars = b.Count;
                 var rows = new DeltaRow[nBars];
                 // Reported time is the open: close minus one bar length.
@@ -1055,10 +1054,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 // An existing feed is shared: only the reference count goes up.
                 if (mdSubs.TryGetValue(symbol, out var sub)) { sub.RefCount++; return; }
-                var created = CreateSub(symbol);          // expensive (NT subscription + tick BarsRequest) but still inside
+                // Expensive (NT subscription + tick BarsRequest) but still inside the one global lock, so two subscribes
+                // can't race each other.
+                var created = CreateSub(symbol);
                 // A symbol that can't be resolved gets no entry. A later ReleaseMd for it then
                 // finds nothing and returns.
-                if (created == null) return;               // the one global lock, so two subscribes can't race each other
+                if (created == null) return;
                 mdSubs[symbol] = created;
             }
         }
@@ -1155,7 +1156,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (series == null) return;
                 // Until the initial request completes, ticks are history loaded by that request,
                 // not live trades. Only the index is advanced, so they are never pushed.
-                if (!sub.Ready) { sub.LastIndex = Math.Max(sub.LastIndex, e.MaxIndex); return; }    // skip ticks loaded by the initial request
+                if (!sub.Ready) { sub.LastIndex = Math.Max(sub.LastIndex, e.MaxIndex); return; }
                 // Starts after the last index already handled, so an update event that repeats
                 // earlier indexes doesn't add those trades twice.
                 for (int i = Math.Max(sub.LastIndex + 1, e.MinIndex); i <= e.MaxIndex && i < series.Count; i++)
@@ -1193,9 +1194,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             string pushed = null;
             lock (sub)   // serializes against FlushWindow and OnMarketData on other threads
             {
-                // A trade printed at/above the current ask lifted the offer (BUY); at/below the bid hit it (SELL).
-                // A trade strictly between the quotes carries no aggressor signal — fall back to the tick rule against
-                // the last price.
                 int sign;
                 // Quote rule: at or above the ask is a buy, at or below the bid is a sell. Between
                 // the quotes, or with no quotes at all, the tick rule against the previous price
@@ -1227,7 +1225,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
             // The completed second goes out first, then the new second is flushed right away. That
             // keeps the two pushes in time order and skips the 40 ms throttle after a boundary.
-            if (pushed != null) PushToSymbol(symbol, pushed);      // completed second first, then the new one — only when a boundary was crossed
+            if (pushed != null) PushToSymbol(symbol, pushed);
             int now = Environment.TickCount;
             // Throttle. If the last push was under 40 ms ago and no second boundary was crossed,
             // the trade stays in the window and a one-shot flush is armed 50 ms out, so the window
@@ -1278,12 +1276,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 // Only Last events are used, because only trade prints carry the provider's own
                 // timestamp. Times before 2000 are treated as unset.
-                if (e.MarketDataType != MarketDataType.Last || e.Time.Year < 2000) return;   // only trade prints carry the provider's timestamp
+                if (e.MarketDataType != MarketDataType.Last || e.Time.Year < 2000) return;
                 long trueDiff = (e.Time - DateTime.Now).Ticks;
                 // 6,000,000,000 ticks of 100 ns is 600 s (10 minutes). A gap larger than that is
                 // dropped rather than folded into the offset, so one stray timestamp can't throw
                 // every trade time off by hours.
-                if (Math.Abs(trueDiff) > 6000000000L) return;   // ignore offsets beyond 10 minutes
+                if (Math.Abs(trueDiff) > 6000000000L) return;
                 lock (sub)   // serializes against AddTrade on another thread
                 {
                     // Exponential smoothing with a weight of 1/8. Each new measurement moves the

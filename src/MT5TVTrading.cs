@@ -1232,7 +1232,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			try
 			{
-				// Only executions whose fee is not cached yet are worth asking for.
 				List<Execution> need;
 				// Only executions with no cached fee are worth asking about; a cached 0 also
 				// counts as known.
@@ -1290,7 +1289,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 					{
 						if (task.Status != TaskStatus.RanToCompletion) return;
 						var result = task.GetType().GetProperty("Result").GetValue(task, null) as System.Collections.IDictionary;
-						// Keys: the execution's own Id and the numeric execution id that was sent.
 						var keys = new Dictionary<long, Execution>();
 						// Result keys are matched either against the execution's own Id or against
 						// the numeric id that was sent.
