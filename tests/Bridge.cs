@@ -44,7 +44,7 @@ namespace MT5TVNinja.Tests
     internal static class Bridge
     {
         internal const string Origin = "http://127.0.0.1:12345";
-        private static readonly HttpClient client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:12544") };
+        private static readonly HttpClient client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + MT5TVBridgeServer.Port) };
 
         internal static HttpResponseMessage Send(HttpMethod method, string path, string body = null, string origin = Origin)
         {
@@ -113,7 +113,7 @@ namespace MT5TVNinja.Tests
         internal WsClient()
         {
             ws.Options.SetRequestHeader("Origin", Bridge.Origin);
-            ws.ConnectAsync(new Uri("ws://127.0.0.1:12544/"), CancellationToken.None).Wait();
+            ws.ConnectAsync(new Uri("ws://127.0.0.1:" + MT5TVBridgeServer.Port + "/"), CancellationToken.None).Wait();
             Id = (string)Next("welcome")["clientId"];
         }
 

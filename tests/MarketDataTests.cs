@@ -46,7 +46,7 @@ namespace MT5TVNinja.Tests
                 host.StandardInput.WriteLine("quit");
                 Assert.True(host.WaitForExit(10000));
                 Assert.Equal("bridge stopped", host.StandardOutput.ReadLine());
-                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 12544));
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", MT5TVBridgeServer.Port));
             }
             finally
             {
@@ -245,7 +245,7 @@ namespace MT5TVNinja.Tests
             Assert.Equal("http://localhost:5173", loopback.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, "/api/v1/version", origin: null).StatusCode);
 
-            HttpResponseMessage p = new HttpClient().SendAsync(new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:12544/api/v1/trading/order/place")
+            HttpResponseMessage p = new HttpClient().SendAsync(new HttpRequestMessage(HttpMethod.Options, "http://127.0.0.1:" + MT5TVBridgeServer.Port + "/api/v1/trading/order/place")
             { Headers = { { "Origin", Origin }, { "Access-Control-Request-Private-Network", "true" } } }).Result;
             Assert.Equal(HttpStatusCode.NoContent, p.StatusCode);
             Assert.Equal(Origin, p.Headers.GetValues("Access-Control-Allow-Origin").Single());
