@@ -355,8 +355,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 var emitted = new HashSet<string>(curated.Select(s => s.Id), StringComparer.OrdinalIgnoreCase);
 
-                // The first pass only records each root's current contract. Dated names without a
-                // space are skipped.
+                // The first pass only records each root's current contract.
                 foreach (MasterInstrument probe in MasterInstrument.All.ToArray())
                 {
                     if (probe == null || probe.InstrumentType != InstrumentType.Future || string.IsNullOrWhiteSpace(probe.Name))
@@ -432,7 +431,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 Account a = FirstAccount();
                 if (a == null) return "{\"s\":\"ok\",\"balance\":0,\"equity\":0,\"margin\":0,\"freeMargin\":0,\"currency\":\"USD\",\"login\":\"\"}";
-                // balance = cash value; equity adds the open P&L
+                // balance = cash value
                 double cash = SafeGet(a, AccountItem.CashValue);
                 // Equity is cash plus unrealized P&L. Each item reads as 0 if it can't be read.
                 double equity = SafeGet(a, AccountItem.CashValue) + SafeGet(a, AccountItem.UnrealizedProfitLoss);
@@ -600,7 +599,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     while (bi < nBars - 1 && tt > b.GetTime(bi)) bi++;  // a tick stamped exactly at a bar's close belongs to that bar
                     // Ticks after the last bar's close are not counted. This matters because the
                     // tick request runs to now, past the last completed bar.
-                    if (tt > b.GetTime(bi)) break;   // past the last requested bar
+                    if (tt > b.GetTime(bi)) break;
 
                     double px = t.GetClose(ti);
                     double vol = t.GetVolume(ti);
