@@ -764,12 +764,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (!buckets.TryGetValue(bucket, out var levels)) levels = new SortedDictionary<double, double[]>();
                     // Prices are rounded to the instrument's tick, so small float differences in
                     // the same price share one level.
-                    double exactPx = instrument.MasterInstrument.RoundToTickSize(px);
-                    if (!levels.TryGetValue(exactPx, out var s)) s = new double[4];
+                    double levelPx = instrument.MasterInstrument.RoundToTickSize(px);
+                    if (!levels.TryGetValue(levelPx, out var level)) level = new double[4];
                     // The level array is laid out as [sell volume, buy volume, sell count, buy
                     // count]. A sign of 0 lands on the sell side.
-                    if (sign > 0) { s[1] += vol; s[3]++; } else { s[0] += vol; s[2]++; }
-                    levels[exactPx] = s;
+                    if (sign > 0) { level[1] += vol; level[3]++; } else { level[0] += vol; level[2]++; }
+                    levels[levelPx] = level;
                     buckets[bucket] = levels;
                 }
                 var sb = new StringBuilder(64 + buckets.Count * 256);
@@ -1276,18 +1276,18 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Only Last events are used, because only trade prints carry the provider's own
                 // timestamp. Times before 2000 are treated as unset.
                 if (e.MarketDataType != MarketDataType.Last || e.Time.Year < 2000) return;
-                long trueDiff = (e.Time - DateTime.Now).Ticks;
+                long gap = (e.Time - DateTime.Now).Ticks;
                 // 6,000,000,000 ticks of 100 ns is 600 s (10 minutes). A gap larger than that is
                 // dropped rather than folded into the offset, so one stray timestamp can't throw
                 // every trade time off by hours.
-                if (Math.Abs(trueDiff) > 6000000000L) return;
+                if (Math.Abs(gap) > 6000000000L) return;
                 lock (sub)   // serializes against AddTrade on another thread
                 {
                     // Exponential smoothing with a weight of 1/8. Each new measurement moves the
                     // offset one eighth of the way toward it. Example: offset 0 ms, new gap 800
                     // ms, new offset 100 ms. The first measurement is taken as is, so the offset
                     // isn't pulled toward zero at start.
-                    sub.MdOffsetTicks = sub.HasMdOffset ? sub.MdOffsetTicks + (trueDiff - sub.MdOffsetTicks) / 8 : trueDiff;
+                    sub.MdOffsetTicks = sub.HasMdOffset ? sub.MdOffsetTicks + (gap - sub.MdOffsetTicks) / 8 : gap;
                     sub.HasMdOffset = true;
                 }
             }

@@ -535,21 +535,21 @@ namespace NinjaTrader.NinjaScript.AddOns
 			string liquidation = "";
 			// Reading the risk also schedules the background peak poll, so repeated /summary and
 			// /snapshot calls keep the peak current.
-			TradovateRisk level = TradovateRiskOf(a);
+			TradovateRisk tradovateRisk = TradovateRiskOf(a);
 			// All four conditions must hold. Example: peak 52,000 and trail 2,000 give a
 			// liquidation level of 50,000, while a disabled trail or a zero value leaves the
 			// liquidation fields out.
-			if (level != null && level.Enabled && level.MaxNetLiq > 0 && level.Trailing > 0)
+			if (tradovateRisk != null && tradovateRisk.Enabled && tradovateRisk.MaxNetLiq > 0 && tradovateRisk.Trailing > 0)
 			{
-				double floor = level.MaxNetLiq - level.Trailing;
+				double floor = tradovateRisk.MaxNetLiq - tradovateRisk.Trailing;
 				liquidation = ",\"liquidation\":" + Num(floor)
-					+ ",\"liquidationTrail\":" + Num(level.Trailing)
-					+ ",\"liquidationRule\":\"" + Esc("Tradovate trailing max drawdown " + Num(level.Trailing)
-					+ " from the peak " + Num(level.MaxNetLiq) + (string.IsNullOrEmpty(level.Mode) ? "" : " (" + level.Mode + ")")) + "\"";
+					+ ",\"liquidationTrail\":" + Num(tradovateRisk.Trailing)
+					+ ",\"liquidationRule\":\"" + Esc("Tradovate trailing max drawdown " + Num(tradovateRisk.Trailing)
+					+ " from the peak " + Num(tradovateRisk.MaxNetLiq) + (string.IsNullOrEmpty(tradovateRisk.Mode) ? "" : " (" + tradovateRisk.Mode + ")")) + "\"";
 				// liquidationAt is only added when the peak came from the polled API rather than
 				// the adapter.
-				if (level.FetchedAtMs > 0)
-					liquidation += ",\"liquidationAt\":" + level.FetchedAtMs.ToString(CultureInfo.InvariantCulture);
+				if (tradovateRisk.FetchedAtMs > 0)
+					liquidation += ",\"liquidationAt\":" + tradovateRisk.FetchedAtMs.ToString(CultureInfo.InvariantCulture);
 			}
 			return "{\"accountId\":\"" + Esc(a.Name) + "\",\"currency\":\"USD\""
 				+ ",\"balance\":" + Num(balance) + ",\"equity\":" + Num(equity)
@@ -1187,12 +1187,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 					// quantity are skipped.
 					if (e.Time < start || e.Time > end || e.Time > cutoff || e.Quantity <= 0) continue;
 					string k = key(e);
-					int open;
-					stored.TryGetValue(k, out open);
+					int localQty;
+					stored.TryGetValue(k, out localQty);
 					// A broker row fully covered by local quantity uses it up; e.g. local quantity
 					// 2 at a key matches two broker rows of 1, and a third row of 1 is not
 					// covered.
-					if (open >= e.Quantity) { stored[k] = open - e.Quantity; continue; }
+					if (localQty >= e.Quantity) { stored[k] = localQty - e.Quantity; continue; }
 					// A shortfall at a second where local executions exist means the two sides
 					// disagree, and then nothing from the broker is merged at all.
 					if (storedWhen.Contains(e.Time.ToString("yyyyMMddHHmmss")))
@@ -1203,9 +1203,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 					// No instrument object: a client reading the raw response would throw on it.
 					if (e.Instrument == null) { skipped++; continue; }
 					// The response rows are the cached objects: each gets a copy to present.
-					var withId = (Execution)clone.Invoke(e, null);
-					withId.ExecutionId = e.ExecutionId;
-					extra.Add(withId);
+					var copy = (Execution)clone.Invoke(e, null);
+					copy.ExecutionId = e.ExecutionId;
+					extra.Add(copy);
 				}
 				// With nothing to add, the local array is returned as it was.
 				if (extra.Count == 0 && skipped == 0) return local;
@@ -1410,8 +1410,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 			if (fee > 0) return fee;
 			double charged;
 			lock (feeCache) if (feeCache.TryGetValue(e.ExecutionId, out charged) && charged > 0) return charged;
-			double whole;
-			if (tradeCosts != null && tradeCosts.TryGetValue(e.ExecutionId, out whole) && whole > 0) return whole;
+			double share;
+			if (tradeCosts != null && tradeCosts.TryGetValue(e.ExecutionId, out share) && share > 0) return share;
 			// Last resort: the account's commission template.
 			return SafeCost(acc, e);
 		}

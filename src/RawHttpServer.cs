@@ -135,8 +135,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                     && !string.IsNullOrEmpty(request.Headers["Sec-WebSocket-Key"])
                     && request.Headers["Sec-WebSocket-Version"] == "13";
 
-                bool head = request.HttpMethod == "HEAD";
-                var response = new BridgeResponse((res, b) => WriteResponse(client, stream, res, head ? null : b, b.Length), () => Drop(client));
+                bool headRequest = request.HttpMethod == "HEAD";
+                var response = new BridgeResponse((res, b) => WriteResponse(client, stream, res, headRequest ? null : b, b.Length), () => Drop(client));
                 // A WebSocket request's connection stays open for AcceptWebSocketAsync, which the handler starts
                 // without waiting for it.
                 handler(new BridgeContext(request, response, () => AcceptWebSocketAsync(client, stream, request)));
